@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AppUpdate
+{
+    public partial class App : Application
+    {
+    }
+}
