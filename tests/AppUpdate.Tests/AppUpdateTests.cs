@@ -85,9 +85,10 @@ namespace AppUpdate.Tests
 
             string key = Regex.Match(File.ReadAllText(Path.Combine(Src, "MainWindow.xaml")),
                 @"x:Name=""languageChange"" Content=""\{DynamicResource (\w+)\}""").Groups[1].Value;
+            HashSet<string> compiled = CompiledXaml();
             foreach (string dictionary in cases.Values)
             {
-                Assert.Contains(dictionary.Replace(".xaml", ".baml"), CompiledXaml());
+                Assert.Contains(dictionary.Replace(".xaml", ".baml"), compiled);
                 string shown = Strings(dictionary)[key];
                 Assert.True(cases.ContainsKey(shown), dictionary + " shows " + shown + ", which language_Click doesn't switch on");
                 Assert.NotEqual(dictionary, cases[shown]);
