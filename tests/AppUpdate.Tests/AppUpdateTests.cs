@@ -27,6 +27,8 @@ namespace AppUpdate.Tests
 
         static readonly string Code = File.ReadAllText(Path.Combine(Src, "MainWindow.xaml.cs"));
 
+        static readonly string Window = File.ReadAllText(Path.Combine(Src, "MainWindow.xaml"));
+
         static XDocument Xaml(string name) => XDocument.Load(Path.Combine(Src, name));
 
         static readonly Assembly Exe = Assembly.LoadFrom(Path.Combine(Src, "bin",
@@ -61,7 +63,7 @@ namespace AppUpdate.Tests
 
             var keys = Regex.Matches(Code, @"(?:setUpdateStatusContext|Getsource)\(""(\w+)""|resetWindow\(\w+, \w+, ""(\w+)""")
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value)
-                .Concat(Regex.Matches(File.ReadAllText(Path.Combine(Src, "MainWindow.xaml")), @"\{DynamicResource (\w+)\}").Select(m => m.Groups[1].Value))
+                .Concat(Regex.Matches(Window, @"\{DynamicResource (\w+)\}").Select(m => m.Groups[1].Value))
                 .ToHashSet();
             Assert.Contains("error10", keys);
             Assert.Contains("title", keys);
@@ -83,8 +85,7 @@ namespace AppUpdate.Tests
             Assert.Equal(2, cases.Count);
             Assert.Contains(FirstMergedDictionary(), cases.Values);
 
-            string key = Regex.Match(File.ReadAllText(Path.Combine(Src, "MainWindow.xaml")),
-                @"x:Name=""languageChange"" Content=""\{DynamicResource (\w+)\}""").Groups[1].Value;
+            string key = Regex.Match(Window, @"x:Name=""languageChange"" Content=""\{DynamicResource (\w+)\}""").Groups[1].Value;
             HashSet<string> compiled = CompiledXaml();
             foreach (string dictionary in cases.Values)
             {
