@@ -35,7 +35,7 @@ namespace AppUpdate
         int status_lock = 0;
         int serial_read_timer = 0;
         int serial_read_num = 0;
-        string updateStatus_id;
+        string updateStatus_id = "";
         bool isSerialPortFound;
 
         string infinstallpath = @"C:\Windows\System32\InfDefaultInstall.exe";
@@ -123,7 +123,6 @@ namespace AppUpdate
             catch (Exception ee)
             {
                 MessageBox.Show(ee.Message);
-                throw;
             }
         }
 
@@ -145,7 +144,7 @@ namespace AppUpdate
         private int checkSerial(string serial)
         {
             int device = 0;
-            SerialPort sp;
+            SerialPort sp = null;
             byte[] buf;
             try
             {
@@ -204,7 +203,13 @@ namespace AppUpdate
             }
             catch (Exception)
             {
-                
+                try
+                {
+                    sp?.Close();
+                }
+                catch (Exception)
+                {
+                }
             }
             return device;
         }
@@ -417,6 +422,8 @@ namespace AppUpdate
                             catch (Exception)
                             {
                                 resetWindow(mcuFirmwarefs, serial, "error4", "1", true);
+                                timerPublic.Start();
+                                return;
                             }
                             versionCharge.Text = "V-.-.-";
                             versionMCU.Text = "V-.-.-";
@@ -457,6 +464,8 @@ namespace AppUpdate
                                         catch (Exception)
                                         {
                                             resetWindow(mcuFirmwarefs, serial, "error4", "2", true);
+                                            timerPublic.Start();
+                                            return;
                                         }
                                     }
                                     SerialWatchTimer.Start();
@@ -594,6 +603,8 @@ namespace AppUpdate
                                 updatepercentage.Content = progressValue.ToString() + "%";
                             }
                             resetWindow(mcuFirmwarefs, serial, "notice4", newFirmwareVersion, false);
+                            // The charger phase follows, so the run is still in progress.
+                            isupdating = true;
 
                         }
                         // A one-second pause comes between the main-board transfer and the charger
@@ -631,6 +642,8 @@ namespace AppUpdate
                                 catch
                                 {
                                     resetWindow(chargeFirmwarefs, serial, "error4", "1", true);
+                                    timerPublic.Start();
+                                    return;
                                 }
                             }
                             serial_send_flag = 0;
@@ -666,6 +679,8 @@ namespace AppUpdate
                                         catch (Exception)
                                         {
                                             resetWindow(chargeFirmwarefs, serial, "error4", "2", true);
+                                            timerPublic.Start();
+                                            return;
                                         }
                                     }
                                     SerialWatchTimer.Start();
@@ -738,9 +753,9 @@ namespace AppUpdate
                                     catch
                                     {
                                         resetWindow(chargeFirmwarefs, serial, "error4", "3", true);
+                                        timerPublic.Start();
+                                        return;
                                     }
-                                    timerPublic.Start();
-                                    return;
                                 }
                                 SerialWatchTimer.Start();
                                 packageTryTime = 0;
