@@ -99,7 +99,7 @@ namespace AppUpdate
         /// </summary>
         private void Sp_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            base.Dispatcher.Invoke(new Action(() =>
+            Dispatcher.Invoke(new Action(() =>
             {
                 checkReceived(sender, e);
             }));
@@ -887,7 +887,7 @@ namespace AppUpdate
 
         public int FiletoBinary(byte[] bytmp, string path)
         {
-            Stream fs1 = Assembly.GetExecutingAssembly().GetManifestResourceStream(@mcuFirmwarePath);
+            Stream fs1 = Assembly.GetExecutingAssembly().GetManifestResourceStream(mcuFirmwarePath);
             FileStream fs = (FileStream)fs1;
             BinaryReader br = new BinaryReader(fs);
             int len = (int)fs.Length;
@@ -917,7 +917,7 @@ namespace AppUpdate
             fs1.Read(bytes, 0, bytes.Length);
 
             fs1.Close();
-            FileStream file = System.IO.File.Create(Path.Combine(TemporaryFolderDirectory, path));
+            FileStream file = File.Create(Path.Combine(TemporaryFolderDirectory, path));
             file.Write(bytes, 0, bytes.Length);
             file.Flush();
             file.Close();
