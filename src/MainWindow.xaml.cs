@@ -395,8 +395,8 @@ namespace AppUpdate
                             progressMcu.Maximum = (mcuDataLength + chargeDataLength) / send_file_count;
                             progressMcu.Maximum += 1;
                             progressMcu.Value = 0;
-                            progressMcu.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#32CD32"));
-                            updatepercentage.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#32CD32"));
+                            progressMcu.Foreground = new SolidColorBrush(Colors.LimeGreen);
+                            updatepercentage.Foreground = new SolidColorBrush(Colors.LimeGreen);
                             send_file_start = 2;
                             send_data[0] = 0xa5;
                             send_data[2] = 0x30;
