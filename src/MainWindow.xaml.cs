@@ -168,24 +168,24 @@ namespace AppUpdate
                 {
                     if (buf[0] == 0xB5 && buf[2] == 0x10 && buf[3] >= 2 && buf[4] == 8 && buf[5] == 1)
                     {
-                        int mcuVersionHex = 0;
+                        int versionNumber = 0;
                         // A version is two bytes, high byte first, shown as hundreds.tens.units.
                         // For example, 0x0065 = 101 gives V1.0.1, and 1234 gives V12.3.4. The
                         // charger version (bytes 10 and 11) is shown only when the length byte is
                         // above 10.
                         if (buf[3] > 2)
                         {
-                            mcuVersionHex = buf[6];
-                            mcuVersionHex = mcuVersionHex << 8;
-                            mcuVersionHex |= buf[7];
-                            versionMCU.Text = $"V{mcuVersionHex / 100}.{mcuVersionHex % 100 / 10}.{mcuVersionHex % 100 % 10}";
+                            versionNumber = buf[6];
+                            versionNumber = versionNumber << 8;
+                            versionNumber |= buf[7];
+                            versionMCU.Text = $"V{versionNumber / 100}.{versionNumber % 100 / 10}.{versionNumber % 100 % 10}";
                         }
                         if (buf[3]>10)
                         {
-                            mcuVersionHex = buf[10];
-                            mcuVersionHex = mcuVersionHex << 8;
-                            mcuVersionHex |= buf[11];
-                            versionCharge.Text = $"V{mcuVersionHex / 100}.{mcuVersionHex % 100 / 10}.{mcuVersionHex % 100 % 10}";
+                            versionNumber = buf[10];
+                            versionNumber = versionNumber << 8;
+                            versionNumber |= buf[11];
+                            versionCharge.Text = $"V{versionNumber / 100}.{versionNumber % 100 / 10}.{versionNumber % 100 % 10}";
                         }
                         
                         useSerial = serial;
