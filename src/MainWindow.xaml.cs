@@ -839,7 +839,7 @@ namespace AppUpdate
             {
                 if (serial_read_buf[0] == 0xB5)
                 {
-                    ushort recivechecksum = serial_read_buf[1];
+                    ushort receivedChecksum = serial_read_buf[1];
                     ushort datalen = serial_read_buf[3];
                     // The reply length byte must be below 248. The checksum then covers bytes 2 to
                     // datalen + 3, the same rule used for sent frames.
@@ -847,7 +847,7 @@ namespace AppUpdate
                     {
                         ushort checkbuf_len = (ushort)(datalen + 2);
                         ushort checksum = ChecksumFunc(serial_read_buf, 2, checkbuf_len);
-                        if (recivechecksum == checksum)
+                        if (receivedChecksum == checksum)
                         {
                             if (serial_read_buf[2] == 0x30 || serial_read_buf[2] == 0x31 || serial_read_buf[2] == 0x32 || serial_read_buf[2] == 0x33)
                             {
@@ -910,7 +910,7 @@ namespace AppUpdate
             return len;
         }
 
-        private void CreateTmpFIle(string path)
+        private void CreateTmpFile(string path)
         {
             Stream fs1 = Assembly.GetExecutingAssembly().GetManifestResourceStream(chDir + path);
             byte[] bytes = new byte[fs1.Length];
@@ -990,15 +990,15 @@ namespace AppUpdate
             dir.Create();
             // Every file is copied out of the embedded resources under chDir + file name. The
             // names must match the embedded resource names exactly.
-            CreateTmpFIle(chdllname);
-            CreateTmpFIle(chsys64name);
-            CreateTmpFIle(chsys98name);
-            CreateTmpFIle(chcatname);
-            CreateTmpFIle(chinfname);
-            CreateTmpFIle(chsysname);
-            CreateTmpFIle(chvxdname);
-            CreateTmpFIle(dpx64name);
-            CreateTmpFIle(dpx86name);
+            CreateTmpFile(chdllname);
+            CreateTmpFile(chsys64name);
+            CreateTmpFile(chsys98name);
+            CreateTmpFile(chcatname);
+            CreateTmpFile(chinfname);
+            CreateTmpFile(chsysname);
+            CreateTmpFile(chvxdname);
+            CreateTmpFile(dpx64name);
+            CreateTmpFile(dpx86name);
             if (File.Exists(infinstallpath))
             {
                 InstallDriverByInfInstall();

@@ -109,7 +109,7 @@ namespace AppUpdate.Tests
         [Fact]
         public void DriverFilesAreEmbeddedUnderTheNamesTheInstallCopies()
         {
-            string[] files = Regex.Matches(Code, @"CreateTmpFIle\((\w+)\);").Select(m => Field(m.Groups[1].Value)).ToArray();
+            string[] files = Regex.Matches(Code, @"CreateTmpFile\((\w+)\);").Select(m => Field(m.Groups[1].Value)).ToArray();
             Assert.Equal(9, files.Length);
             foreach (string file in files)
             {
